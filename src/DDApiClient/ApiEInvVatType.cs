@@ -1,0 +1,7 @@
+namespace EInvVat.DDApiClient
+{
+    public enum ApiEInvVatType
+    {
+        OUTGOING, INCOMING
+    }
+}
