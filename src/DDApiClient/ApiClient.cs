@@ -303,9 +303,9 @@ namespace EInvVat.DDApiClient
 			DateTime from, DateTime to, 
 			string query, 
 			ApiEInvVatType type,
-			bool? hasDocuments,
-			int? pageSize,
-			int? pageNumber)
+			bool? hasDocuments = null,
+			int? pageSize = null,
+			int? pageNumber = null)
 		{
 			CheckSession();
 			
