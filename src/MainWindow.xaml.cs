@@ -68,15 +68,21 @@ public partial class MainWindow
         ApiClient = new ApiClient();
         if (!string.IsNullOrEmpty(username))
         {
-            await ApiClient.Login(username, password);
+            try
+            {
+                await ApiClient.Login(username, password);
+            }
+            catch (LoginException)
+            {
+                return false;
+            }
         }
         else
         {
             return false;
         }
         
-        // When 2FA is required and the dialog is cancelled, no code is sent and the method still
-        // goes on to the organisation step.
+        // When 2FA is required and the dialog is cancelled, no code is sent and the sign-in fails.
         if (ApiClient.SessionInfo.Required2FA)
         {
             TOTPCodeWindow totpWindow = new()
@@ -95,6 +101,10 @@ public partial class MainWindow
                     return false;
                 }                
             }            
+            else
+            {
+                return false;
+            }
         }
 
         // A session already bound to an organisation connects the portal client with its tax
@@ -723,9 +733,8 @@ public partial class MainWindow
 
     private void SelectBox_Click(object sender, RoutedEventArgs e)
     {
-        // The toggle acts on the grid's selected row, not on the row whose checkbox was clicked;
-        // with no selected row nothing changes.
-        if (OutgoingDocuments.SelectedItem is not DocumentDto document) return;
+        // The toggle acts on the row whose checkbox was clicked.
+        if ((sender as FrameworkElement)?.DataContext is not DocumentDto document) return;
         document.Selected = !document.Selected;
         OutgoingDocuments.Items.Refresh();
     }

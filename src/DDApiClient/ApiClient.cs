@@ -105,7 +105,6 @@ namespace EInvVat.DDApiClient
 				if (response.StatusCode == HttpStatusCode.OK)
 				{
 					this.SessionInfo = await DeserializeObject<SessionInfo>(contentStr);
-					SessionInfo.Required2FA = false;
 				}
 				else {
 					// A non-200 body is read as LoginError JSON, and its message becomes the
@@ -456,7 +455,7 @@ namespace EInvVat.DDApiClient
 						// Without a Content-Disposition value the file is named invoice.pdf. A
 						// non-success status returns null.
 						string header = null;
-						if (result.Headers.TryGetValues("Content-Disposition", out var headers))
+						if (result.Content.Headers.TryGetValues("Content-Disposition", out var headers))
 						{
 							header = headers.First();
 						}
