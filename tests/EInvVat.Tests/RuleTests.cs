@@ -97,7 +97,7 @@ public class RuleTests : Support
         var api = await SignIn("petrova");
         await Assert.ThrowsAsync<ApiException>(() => api.DownloadOutgoingDocuments([101]));
         await Assert.ThrowsAsync<ApiException>(() => api.MarkSentInvoices(["190000001-2026-0000000102"]));
-        Assert.False((await Rows(api, ApiEInvVatType.OUTGOING, "2026-11-01", "2026-12-31")).Any(r => r.IsSent));
+        Assert.DoesNotContain(await Rows(api, ApiEInvVatType.OUTGOING, "2026-11-01", "2026-12-31"), r => r.IsSent);
     }
 
     [Fact]
