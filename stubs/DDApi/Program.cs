@@ -358,7 +358,7 @@ class ServicesResult
 }
 
 record LoginBody(string Username, string Password);
-record UploadedFile(string DocumentName, string DocumentData, string MimeType);
+record UploadedFile(string DocumentName, string DocumentData);
 record UploadBody(List<UploadedFile> Files);
 record StatusCheckBody(List<string> Numbers, DateTime Date);
 record NumbersBody(List<string> Numbers);
