@@ -68,11 +68,11 @@ public class RuleTests : Support
     public async Task IncomingUploadReportsWhatItDidNotStoreAndListsWithFilterAndPaging()
     {
         var api = await SignIn("ivanov", "бета");
-        string File(string number, string waybill) => Convert.ToBase64String(Encoding.UTF8.GetBytes(
+        string Encoded(string number, string waybill) => Convert.ToBase64String(Encoding.UTF8.GetBytes(
             Issuance(number, "400000004", "290000002", "2026-10-0" + number[^1], waybill)));
         var upload = new IncomingInvoicesUploadData();
         foreach (var (number, waybill) in new[] { ("400000004-2026-0000000201", "ТН-2001"), ("400000004-2026-0000000202", null), ("400000004-2026-0000000203", "ТН-2002") })
-            upload.Files.Add(new UploadedDocument { DocumentName = number, DocumentData = File(number, waybill), MimeType = "application/xml" });
+            upload.Files.Add(new UploadedDocument { DocumentName = number, DocumentData = Encoded(number, waybill), MimeType = "application/xml" });
         Assert.Equal("", await api.UploadIncomingEInvVat(upload));
 
         upload.Files.RemoveRange(1, 2);
