@@ -1,6 +1,6 @@
 // Stand-in for the tax portal's client library (namespace EInvVatService): an e-invoice with its
 // signatures. Signing stands in for the hardware token: a signature is a set of properties and a
-// SHA-256 digest over the document's XML and those properties.
+// SHA-256 digest over the document's root element and those properties.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -88,7 +88,7 @@ public class EDocument
 
     static string Digest(XmlDocument xml, Dictionary<string, string> sign)
     {
-        var text = new StringBuilder(xml.OuterXml);
+        var text = new StringBuilder(xml.DocumentElement.OuterXml);
         foreach (var (name, value) in sign.Where(p => p.Key != "DIGEST").OrderBy(p => p.Key, StringComparer.Ordinal))
             text.Append('\n').Append(name).Append('=').Append(value);
         return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())));

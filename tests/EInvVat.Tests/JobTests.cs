@@ -61,8 +61,12 @@ public class JobTests : Support
         Assert.Equal(["190000001-2026-0000000101", "190000001-2026-0000000104"], sent);
         var rows = await Rows(api, ApiEInvVatType.OUTGOING, "2026-11-01", "2026-12-31");
         Assert.Equal([true, false, false, true], rows.Select(r => r.IsSent));
+        var recipientApi = await SignIn("petrova");
         var recipient = Portal("290000002");
         Assert.Equal(2, recipient.get_GetList("").Count);
+        var from = DateTime.Now.AddMonths(-1);
+        Assert.Equal((2, ""), await DownloadButtonClick(recipientApi, recipient, from));
+        Assert.All(await recipientApi.InvoicesStatusCheck(from, sent), r => Assert.True(r.Present && r.Coupled));
     }
 
     [Fact]
