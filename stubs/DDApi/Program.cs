@@ -40,12 +40,14 @@ Session NewTokens(Session session)
     return session;
 }
 
+Session SessionOf(string token) => sessions.FirstOrDefault(s => s.Token == token && s.ExpiresAt >= DateTime.Now);
+
 Session LiveSession(HttpRequest request)
 {
     string token = request.Headers["auth_token"];
     if (string.IsNullOrEmpty(token) && request.Headers.Authorization.ToString() is var bearer && bearer.StartsWith("Bearer "))
         token = bearer["Bearer ".Length..];
-    return sessions.FirstOrDefault(s => s.Token == token && s.ExpiresAt >= DateTime.Now);
+    return SessionOf(token);
 }
 
 // The confirmed session and the organisation the request acts for, or the answer that refuses it.
@@ -131,7 +133,7 @@ app.MapPost("/auth/login", (LoginBody body) =>
 
 app.MapPost("/auth/2fa", (string code, string authToken) =>
 {
-    var session = sessions.FirstOrDefault(s => s.Token == authToken && s.ExpiresAt >= DateTime.Now);
+    var session = SessionOf(authToken);
     if (session == null || session.User.OneTimeCode != code) return Error(401, "Неверный одноразовый пароль");
     session.Confirmed = true;
     return Results.Ok();
