@@ -36,7 +36,6 @@ namespace EInvVat
                         throw new EInvVatVerifySignException("Ошибка проверки подписи: " + service.LastError, service.LastError, 2);
                     }
                     Console.WriteLine("\tЭЦП проверена. Дата подписания: " + document.get_GetSignProperty(index, "SIGNDATE", 0));
-                    return 0;
                 }
             }
             return 0;

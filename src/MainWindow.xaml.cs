@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -364,21 +366,37 @@ public partial class MainWindow
 
     private async void UpdateIncomingData(DateTime fromDate, DateTime toDate)
     {
-        var data = await ApiClient.LoadEInvVats(fromDate, toDate, string.Empty, ApiEInvVatType.INCOMING);
-        if (data != null)
+        try
         {
-            _incomingDocuments = data.Records;
-            IncomingDocuments.ItemsSource = _incomingDocuments;
+            var data = await ApiClient.LoadEInvVats(fromDate, toDate, string.Empty, ApiEInvVatType.INCOMING);
+            if (data != null)
+            {
+                _incomingDocuments = data.Records;
+                IncomingDocuments.ItemsSource = _incomingDocuments;
+            }
+        }
+        // Ошибка выполнения запроса к ДД-API.
+        catch (Exception ex)
+        {
+            _ = MessageBox.Show(ex.Message);
         }
     }
     
     private async void UpdateOutgoingData(DateTime fromDate, DateTime toDate)
     {
-        var data = await ApiClient.LoadEInvVats(fromDate, toDate, string.Empty, ApiEInvVatType.OUTGOING, false);
-        if (data != null)
+        try
         {
-            _outgoingDocuments = data.Records;
-            OutgoingDocuments.ItemsSource = _outgoingDocuments;
+            var data = await ApiClient.LoadEInvVats(fromDate, toDate, string.Empty, ApiEInvVatType.OUTGOING, false);
+            if (data != null)
+            {
+                _outgoingDocuments = data.Records;
+                OutgoingDocuments.ItemsSource = _outgoingDocuments;
+            }
+        }
+        // Ошибка выполнения запроса к ДД-API.
+        catch (Exception ex)
+        {
+            _ = MessageBox.Show(ex.Message);
         }
     }
 
@@ -388,7 +406,7 @@ public partial class MainWindow
         var rememberMe = false;
 
         var username = EInvVat.Properties.Settings.Default.Username;
-        var password = EInvVat.Properties.Settings.Default.Password;
+        var password = UnprotectPassword(EInvVat.Properties.Settings.Default.Password);
 
         _fromDate = DateTime.Now.AddMonths(-1);
         _toDate = DateTime.Now;
@@ -422,12 +440,25 @@ public partial class MainWindow
             }
         }
 
-        if (await ApiLogin(username, password))
+        bool loggedIn;
+        try
+        {
+            loggedIn = await ApiLogin(username, password);
+        }
+        // Ошибка выполнения запроса к ДД-API: сохранённые имя и пароль не стираются.
+        catch (Exception ex)
+        {
+            _ = MessageBox.Show(ex.Message);
+            return;
+        }
+
+        if (loggedIn)
         {
             if (rememberMe)
             {
                 EInvVat.Properties.Settings.Default.Username = username;
-                EInvVat.Properties.Settings.Default.Password = password;
+                EInvVat.Properties.Settings.Default.Password = Convert.ToBase64String(
+                    ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
                 EInvVat.Properties.Settings.Default.Save();
             }
             // Grid loads are queued on the dispatcher so this handler finishes before they run.
@@ -448,6 +479,22 @@ public partial class MainWindow
         }
 
         Console.WriteLine("Window loaded");
+    }
+
+    /// <summary>
+    /// The saved password is kept encrypted for the current Windows user; a value that does not
+    /// decrypt is one saved in plain text before, and is used as it is.
+    /// </summary>
+    private static string UnprotectPassword(string saved)
+    {
+        try
+        {
+            return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(saved), null, DataProtectionScope.CurrentUser));
+        }
+        catch (Exception ex) when (ex is FormatException or CryptographicException)
+        {
+            return saved;
+        }
     }
 
     private void SearchButton_Click(object sender, RoutedEventArgs e)
@@ -547,18 +594,26 @@ public partial class MainWindow
 
     private async void SwitchOrgButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!await SelectOrganization())
+        try
         {
-            MessageBox.Show("Организация не выбрана.", "Ошибка");
+            if (!await SelectOrganization())
+            {
+                MessageBox.Show("Организация не выбрана.", "Ошибка");
+            }
+            else
+            {
+                Application.Current.Dispatcher.InvokeAsync(() =>
+                    UpdateIncomingData(_fromDate, _toDate)
+                );
+                Application.Current.Dispatcher.InvokeAsync(() =>
+                    UpdateOutgoingData(_fromDate, _toDate)
+                );
+            }
         }
-        else
+        // Ошибка выполнения запроса к ДД-API.
+        catch (Exception ex)
         {
-            Application.Current.Dispatcher.InvokeAsync(() =>
-                UpdateIncomingData(_fromDate, _toDate)
-            );
-            Application.Current.Dispatcher.InvokeAsync(() =>
-                UpdateOutgoingData(_fromDate, _toDate)
-            );
+            _ = MessageBox.Show(ex.Message);
         }
     }
 
@@ -589,7 +644,7 @@ public partial class MainWindow
                 // The entry stream is opened for each entry and copied in full before the
                 // connector reads the temp file; the connector only ever sees a file path, never
                 // the stream.
-                Stream entryStream = entry.Open();
+                using Stream entryStream = entry.Open();
                 using (FileStream output = File.Open(tmpFilePath, FileMode.Create))
                 {
                     await entryStream.CopyToAsync(output);
@@ -711,6 +766,8 @@ public partial class MainWindow
     /// </summary>
     private void SelectAllBox_Click(object sender, RoutedEventArgs e)
     {
+        // Outgoing data has not loaded yet.
+        if (_outgoingDocuments == null) return;
         var v = IsOutgoingAllSelected;
         foreach (var od in _outgoingDocuments)
         {

@@ -110,7 +110,7 @@ namespace EInvVat.DDApiClient
 					// A non-200 body is read as LoginError JSON, and its message becomes the
 					// LoginException text.
 					var error = await DeserializeObject<LoginError>(contentStr);
-					throw new LoginException(error.Message);
+					throw new LoginException(error?.Message);
 				}
 			}
 		}
@@ -218,7 +218,7 @@ namespace EInvVat.DDApiClient
 			}
 		}
 		
-		public async void PingApi()
+		public async Task PingApi()
 		{
 			CheckSession();
 			
@@ -279,6 +279,12 @@ namespace EInvVat.DDApiClient
                             // CheckSession with NoSessionException until the user signs in again.
                             throw new Exception("Session expired");
                         }
+                    }
+                    else
+                    {
+                        // the refresh token has expired too
+                        this.SessionInfo = null;
+                        throw new Exception("Session expired");
                     }
                 }
 
@@ -600,7 +606,7 @@ namespace EInvVat.DDApiClient
             // This builds its own client instead of calling InitClient, because InitClient calls
             // this method when the token has expired and would recurse. Any failure returns null,
             // which InitClient treats as an ended session.
-            var client = new HttpClient();
+            using var client = new HttpClient();
 
             client.DefaultRequestHeaders.Add("Accept", "application/json");
             client.DefaultRequestHeaders.Add("service_key", ApiServiceKey);

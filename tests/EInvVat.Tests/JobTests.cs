@@ -140,9 +140,15 @@ public class JobTests : Support
         Assert.Equal("Session expired", ended.Message);
         await Assert.ThrowsAsync<NoSessionException>(() => api.FindOrganizations(""));
 
+        var stale = await SignIn("petrova");
+        stale.SessionInfo.ExpiresAt = stale.SessionInfo.RefreshExpiresAt = DateTime.Now.AddMinutes(-1);
+        Assert.Equal("Session expired", (await Assert.ThrowsAsync<Exception>(() => stale.FindOrganizations(""))).Message);
+        Assert.False(stale.IsAuthorized());
+
         var other = await SignIn("sidorov");
         await other.Logout();
         Assert.False(other.IsAuthorized());
         await Assert.ThrowsAsync<NoSessionException>(() => other.FindOrganizations(""));
+        await Assert.ThrowsAsync<NoSessionException>(() => other.PingApi());
     }
 }

@@ -38,6 +38,16 @@ public class RuleTests : Support
         Assert.Equal(0, doc.get_Sign(0));
         Assert.Equal(0, EInvVatUtils.VerifyDocumentSign(issuer, doc));
 
+        var twice = Load(issuer, Issuance(number, "400000004", "290000002", "2026-12-10"));
+        Assert.Equal(0, twice.get_Sign(0));
+        Assert.Equal(0, twice.get_Sign(0));
+        var twicePath = Path.GetTempFileName();
+        Assert.Equal(0, twice.get_SaveToFile(twicePath));
+        var saved = File.ReadAllText(twicePath);
+        File.WriteAllText(twicePath, saved.Insert(saved.LastIndexOf("name=\"DIGEST\">") + 15, "0"));
+        Assert.Equal(0, twice.Document[twicePath]);
+        Assert.Throws<EInvVatVerifySignException>(() => EInvVatUtils.VerifyDocumentSign(issuer, twice));
+
         Assert.Equal(0, issuer.get_SendEDoc(doc));
         var recipient = Portal("290000002");
         var stored = recipient.get_GetEDoc(number);
