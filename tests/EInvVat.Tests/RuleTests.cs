@@ -44,7 +44,8 @@ public class RuleTests : Support
         var twicePath = Path.GetTempFileName();
         Assert.Equal(0, twice.get_SaveToFile(twicePath));
         var saved = File.ReadAllText(twicePath);
-        File.WriteAllText(twicePath, saved.Insert(saved.LastIndexOf("name=\"DIGEST\">") + 15, "0"));
+        const string lastDigest = "name=\"DIGEST\">";
+        File.WriteAllText(twicePath, saved.Insert(saved.LastIndexOf(lastDigest) + lastDigest.Length, "0"));
         Assert.Equal(0, twice.Document[twicePath]);
         Assert.Throws<EInvVatVerifySignException>(() => EInvVatUtils.VerifyDocumentSign(issuer, twice));
 
