@@ -284,18 +284,18 @@ public partial class MainWindow
                         EDocument doc = EVatService.get_GetEDoc(record.Number);
                         if (doc != null)
                         {
-                            var verifyResult = 0;
+                            var result = 0;
                             try
                             {
-                                verifyResult = EInvVatUtils.VerifyDocumentSign(EVatService, doc);
+                                result = EInvVatUtils.VerifyDocumentSign(EVatService, doc);
                             }
                             catch (EInvVatException ex)
                             {
                                 LogBox.Text += ex.Message + "\n";
-                                verifyResult = -1;
+                                result = -1;
                             }
 
-                            switch (verifyResult)
+                            switch (result)
                             {
                                 case 0x01:
                                     LogBox.Text += "Ошибка проверки ЭЦП документа № " + record.Number + ".\n";
@@ -304,13 +304,13 @@ public partial class MainWindow
                                 case 0x00:
                                 {
                                     // Проверка выполнена успешно, подписываем документ.
-                                    verifyResult = doc.get_Sign(0);
-                                    if (verifyResult == 0)
+                                    result = doc.get_Sign(0);
+                                    if (result == 0)
                                     {
                                         LogBox.Text += "Доумент " + record.Number + " подписан.\n";
                                         // Подпись выработана успешно, отправляем документ на портал
-                                        verifyResult = EVatService.get_SendEDoc(doc);
-                                        if (verifyResult == 0)
+                                        result = EVatService.get_SendEDoc(doc);
+                                        if (result == 0)
                                         {
                                             // regCount counts successful sends even when the
                                             // ticket reports the document as not accepted; any
@@ -336,7 +336,7 @@ public partial class MainWindow
                                     }
                                     else
                                     {
-                                        LogBox.Text += $"Ошибка выработки подписи: {EVatService.LastError}, Код 0x{verifyResult:x}\n";
+                                        LogBox.Text += $"Ошибка выработки подписи: {EVatService.LastError}, Код 0x{result:x}\n";
                                     }
                                 }
                                 break;
@@ -631,7 +631,7 @@ public partial class MainWindow
             }
 
             LogBox.Text += $"{selected.Count} счетов-фактур по НДС выбрано для отправки на портал.\n";
-            var documentsXmlToMarkSent = new List<string>();
+            var documentNumbersToMarkSent = new List<string>();
             var errors = "";
             Stream s = await ApiClient.DownloadOutgoingDocuments(selected);
             using ZipArchive zipArchive = new ZipArchive(s, ZipArchiveMode.Read);
@@ -715,7 +715,7 @@ public partial class MainWindow
                                         {
                                             Console.WriteLine("Документ принят.");
                                             Console.WriteLine("Ответ сервера: " + ticket.Message);
-                                            documentsXmlToMarkSent.Add(docNumber);
+                                            documentNumbersToMarkSent.Add(docNumber);
                                         }
                                     }
 
@@ -736,12 +736,12 @@ public partial class MainWindow
 
             File.Delete(tmpFilePath);
 
-            if (documentsXmlToMarkSent.Count > 0)
+            if (documentNumbersToMarkSent.Count > 0)
             {
                 // Marking sent runs once, after all entries, and only for accepted documents; if
                 // it throws, the outer catch shows the message and the outgoing grid is not
                 // reloaded.
-                await ApiClient.MarkSentInvoices(documentsXmlToMarkSent);
+                await ApiClient.MarkSentInvoices(documentNumbersToMarkSent);
             }
 
             if (!string.IsNullOrEmpty(errors))
@@ -768,10 +768,10 @@ public partial class MainWindow
     {
         // Outgoing data has not loaded yet.
         if (_outgoingDocuments == null) return;
-        var v = IsOutgoingAllSelected;
+        var wasAllSelected = IsOutgoingAllSelected;
         foreach (var od in _outgoingDocuments)
         {
-            if (!v)
+            if (!wasAllSelected)
             {
                 od.Selected = !od.IsSent; // Не отмечаем галками уже отправленные документы.
             }
@@ -781,7 +781,7 @@ public partial class MainWindow
             }
         }
 
-        IsOutgoingAllSelected = !v;
+        IsOutgoingAllSelected = !wasAllSelected;
 
         // Refresh is needed because the DTOs are plain objects and the cell binding is one-way, so
         // the grid does not see the flag changes otherwise.

@@ -7,11 +7,11 @@ namespace EInvVat
     /// </summary>
     public partial class TOTPCodeWindow : Window
     {
-        private string _toptCode;
+        private string _totpCode;
 
         public string TOTPCode
         {
-            get { return _toptCode; }
+            get { return _totpCode; }
         }
 
         public TOTPCodeWindow()
@@ -23,13 +23,13 @@ namespace EInvVat
         {
             // The text is taken as typed, without trimming, and may be empty. TOTPCode is null
             // after Cancel.
-            _toptCode = TOTPCodeBox.Text;
+            _totpCode = TOTPCodeBox.Text;
             this.DialogResult = true;
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            _toptCode = null;
+            _totpCode = null;
             this.DialogResult = false;
         }
     }
