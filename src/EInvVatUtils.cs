@@ -70,7 +70,6 @@ namespace EInvVat
 
         private static bool IsSignedByServer(EDocument document)
         {
-            string? documentNumber = document.Document.get_GetXmlNodeAttribute("issuance/general/number");
             int signatureCount = document.GetSignCount;
 
             if (signatureCount == 0)

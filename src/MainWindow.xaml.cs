@@ -49,8 +49,7 @@ public partial class MainWindow
 
     private void DownloadDocuments_Click(object sender, RoutedEventArgs e)
     {
-        var date = (DateTime?) null;
-        EVatService.get_GetList(date.HasValue ? $"{date}" : string.Empty);
+        EVatService.get_GetList(string.Empty);
     }
 
     private ApiClient ApiClient { get; set; }
@@ -315,7 +314,7 @@ public partial class MainWindow
                                             // regCount counts successful sends even when the
                                             // ticket reports the document as not accepted; any
                                             // non-zero count triggers a grid reload.
-                                            _ = regCount++; // Учитываем отправку документов.
+                                            regCount++; // Учитываем отправку документов.
                                             LogBox.Text += "Доумент " + record.Number + " отправлен.\n";
                                             var ticket = EVatService.Ticket;
                                             if (ticket.Accepted == 0)

@@ -10,7 +10,7 @@ namespace EInvVat.Controls
     {
 
         /// <summary>
-        /// Int dependency property with a default of 0, so the getters can parse it before any
+        /// Int dependency property with a default of 0, so the getters can read it before any
         /// value is set.
         /// </summary>
         public static readonly DependencyProperty PageIndexProperty =
@@ -130,19 +130,15 @@ namespace EInvVat.Controls
             }
         }
 
-        /// <summary>
-        /// The value is read through ToString and int.Parse; since only ints are stored, this
-        /// round-trips the value, for example 3 to "3" to 3.
-        /// </summary>
         public int PageIndex
         {
-            get { return int.Parse(GetValue(PageIndexProperty).ToString()); }
+            get { return (int)GetValue(PageIndexProperty); }
             set { SetValue(PageIndexProperty, value); }
         }
 
         public int NumberOfPages
         {
-            get { return int.Parse(GetValue(NumberOfPagesProperty).ToString()); }
+            get { return (int)GetValue(NumberOfPagesProperty); }
             set { SetValue(NumberOfPagesProperty, value); }
         }
 

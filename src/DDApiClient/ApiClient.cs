@@ -223,8 +223,7 @@ namespace EInvVat.DDApiClient
 			CheckSession();
 			
 			using(var client = await InitClient()) {
-				var response = await client.GetAsync($"{ApiUrl}/auth/check");
-				var code = response.StatusCode;
+				await client.GetAsync($"{ApiUrl}/auth/check");
 			}
 		}
 		
@@ -591,7 +590,6 @@ namespace EInvVat.DDApiClient
 						return recs;
 						
 					} else {
-						var code = response.StatusCode;
 						var content = await response.Content.ReadAsStringAsync();
 						Console.WriteLine($"Ошибка GET {uriBuilder.ToString()} {response.StatusCode}: {content}");
 					}
